@@ -13,11 +13,14 @@ namespace MelroLor.Tests
         const String ConfigError = "===== Error to read .config file =====";
         static readonly String Dir = AppDomain.CurrentDomain.BaseDirectory;
         static readonly String Server = Path.Combine(Dir, "DcomServer.exe");
+        static readonly String FailingServer = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
 
         static RegServerTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
             Registry.ClassesRoot.CreateSubKey("CLSID").Dispose();
+            File.Copy("/bin/false", FailingServer);
+            File.Copy(Server + ".config", FailingServer + ".config");
         }
 
         static String Run(params String[] args)
@@ -42,6 +45,9 @@ namespace MelroLor.Tests
         [Fact]
         public void RegisterWritesTheServerKey()
         {
+            Assert.Contains(FailingServer + " failed to register, exit code 1!", Run("/r", FailingServer));
+            Assert.Null(Value(Key, ""));
+
             String output = Run("/r", Server);
 
             Assert.Contains("DcomServer -RegServer", output);
@@ -57,11 +63,15 @@ namespace MelroLor.Tests
         public void UnregisterDeletesTheServerKey()
         {
             Run("/r", Server);
+            Assert.Contains(FailingServer + " failed to unregister, exit code 1!", Run("/u", FailingServer));
+            Assert.Equal("DcomServer", Value(Key, ""));
+
             String output = Run("/u", Server);
 
             Assert.Contains("DcomServer -UnRegServer", output);
             Assert.Contains(Server + " unregistered successfully!", output);
             Assert.Null(Value(Key, ""));
+            Assert.Contains(Server + " unregistered successfully!", Run("/u", Server));
         }
 
         [Fact]

@@ -48,6 +48,13 @@ namespace MelroLor
 
                         proc.WaitForExit();
 
+                        if (proc.ExitCode != 0)
+                        {
+                            Console.WriteLine(Output);
+                            Console.WriteLine("{0} failed to register, exit code {1}!", exeName, proc.ExitCode);
+                            return;
+                        }
+
                         RegistryKey newKey = ClassesRoot.CreateSubKey(AppID);
                         newKey.SetValue("", AppName);
                         newKey.SetValue("AppID", AppID);
@@ -69,7 +76,14 @@ namespace MelroLor
 
                         proc.WaitForExit();
 
-                        ClassesRoot.DeleteSubKeyTree(AppID);
+                        if (proc.ExitCode != 0)
+                        {
+                            Console.WriteLine(Output);
+                            Console.WriteLine("{0} failed to unregister, exit code {1}!", exeName, proc.ExitCode);
+                            return;
+                        }
+
+                        ClassesRoot.DeleteSubKeyTree(AppID, false);
 
                         Console.WriteLine(Output);
                         Console.WriteLine("{0} unregistered successfully!", exeName);
