@@ -35,7 +35,7 @@ namespace MelroLor
                     startInfo.RedirectStandardOutput = true;
                     startInfo.FileName = exeName;
 
-                    RegistryKey ClassesRoot = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("CLSID", true);
+                    RegistryKey clsidKey = Registry.ClassesRoot.OpenSubKey("CLSID", true);
 
                     if (opt == "/r")
                     {
@@ -55,7 +55,7 @@ namespace MelroLor
                             return;
                         }
 
-                        RegistryKey newKey = ClassesRoot.CreateSubKey(AppID);
+                        RegistryKey newKey = clsidKey.CreateSubKey(AppID);
                         newKey.SetValue("", AppName);
                         newKey.SetValue("AppID", AppID);
                         newKey.CreateSubKey("LocalServer32").SetValue("", FilePath);
@@ -83,7 +83,7 @@ namespace MelroLor
                             return;
                         }
 
-                        ClassesRoot.DeleteSubKeyTree(AppID, false);
+                        clsidKey.DeleteSubKeyTree(AppID, false);
 
                         Console.WriteLine(Output);
                         Console.WriteLine("{0} unregistered successfully!", exeName);
